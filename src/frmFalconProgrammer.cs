@@ -458,12 +458,13 @@ namespace Falcon16Programmer
 
         public void UpdateAll()
         {
-            // The return codes of the steps are not checked here, so the firmware steps run even
-            // when the FPGA upload has failed.
+            // Each step runs only when the one before it was successful.
             OpenFileAndFillArrays(lblFilename.Text, ref fileArray, ref firmwareFileArray);
-            this.UploadFileProc(ref fileArray);
-            this.SendFirmwareHeaderPacket(ref firmwareFileArray);
-            this.SendFirmwareFileData(ref firmwareFileArray);
+            if (this.UploadFileProc(ref fileArray) == WAS_SUCCESSFUL
+                && this.SendFirmwareHeaderPacket(ref firmwareFileArray) == WAS_SUCCESSFUL)
+            {
+                this.SendFirmwareFileData(ref firmwareFileArray);
+            }
         }
 
         public void UpdateFPGAOnly()
