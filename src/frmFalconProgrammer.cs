@@ -667,9 +667,8 @@ namespace Falcon16Programmer
             int cnt = 0;
             byte[] response_packet = new byte[65];
             
-            // The reset command is always sent to the F16V2-R product ID, whatever model is
-            // connected.
-            if (!AtmelHIDwrapper.FindHIDdevice(VID, PID_F16V2_R))
+            UInt32 PID = GetPID(_ProductCode);
+            if (!AtmelHIDwrapper.FindHIDdevice(VID, PID))
             {
                 return NO_DEVICE; // indicates no device connected
             }
