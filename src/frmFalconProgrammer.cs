@@ -398,6 +398,10 @@ namespace Falcon16Programmer
                     tsslStatus.Text = "Connected to F16V2 with 64Gb Flash";
                     break;
 
+                case F4V2_1_00:
+                    tsslStatus.Text = "Connected to F4V2";
+                    break;
+
                 default:
                     tsslStatus.Text = "Not Connected";
                     break;
