@@ -195,6 +195,7 @@ namespace Falcon16Programmer
             this.btnLoadFPGAonly.TabIndex = 7;
             this.btnLoadFPGAonly.Text = "Load FPGA Only";
             this.btnLoadFPGAonly.UseVisualStyleBackColor = true;
+            this.btnLoadFPGAonly.Visible = false;
             this.btnLoadFPGAonly.Click += new System.EventHandler(this.btnLoadFPGAonly_Click);
             // 
             // btnFactoryReset
@@ -261,6 +262,7 @@ namespace Falcon16Programmer
             this.Controls.Add(this.statusStrip1);
             this.Controls.Add(this.pnlNotConnected);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.KeyPreview = true;
             this.Name = "frmFalconProgrammer";
             this.Text = "Falcon16v2 v1.02 Firmware Programmer";
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.frmFalconProgrammer_KeyDown);
