@@ -41,7 +41,7 @@ static unsigned int pluggedProductId(void)
 int findHidDevice(unsigned int vendorId, unsigned int productId)
 {
     reportReady = 0;
-    openProductId = (vendorId == VID && productId != 0 && productId == pluggedProductId()) ? productId : 0;
+    openProductId = (vendorId == VID && productId == pluggedProductId()) ? productId : 0;
     return openProductId != 0;
 }
 

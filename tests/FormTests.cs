@@ -30,11 +30,14 @@ namespace Falcon16Programmer.Tests
             ((Button)Find(form, "btnChooseFile")).PerformClick();
         }
 
-        private static frmFalconProgrammer ShowWithFile(string name)
+        // Starts the program with an F16V2-R plugged in and chooses a new .fal file for it.
+        private static frmFalconProgrammer ShowWithFile(int fpgaRows, int firmwareSize, out byte[] file)
         {
+            Plug(0x003D);
+            file = WriteFal("chosen.fal", 3, fpgaRows, firmwareSize);
             frmFalconProgrammer form = new frmFalconProgrammer();
             form.Show();
-            ChooseFile(form, FalPath(name));
+            ChooseFile(form, FalPath("chosen.fal"));
             return form;
         }
 
@@ -85,9 +88,8 @@ namespace Falcon16Programmer.Tests
         [Fact]
         public void ChooseFile_EnablesUpdateOnlyForExistingFile()
         {
-            Plug(0x003D);
-            WriteFal("choose.fal", 3, 1, 64);
-            using (frmFalconProgrammer form = ShowWithFile("choose.fal"))
+            byte[] file;
+            using (frmFalconProgrammer form = ShowWithFile(1, 64, out file))
             {
                 Assert.Equal("Press Update", Status(form));
                 Assert.True(Find(form, "btnUpdate").Enabled);
@@ -101,9 +103,8 @@ namespace Falcon16Programmer.Tests
         [Fact]
         public void UpdateAll_SendsFpgaThenFirmware()
         {
-            Plug(0x003D);
-            byte[] file = WriteFal("update.fal", 3, 2, 1000);
-            using (frmFalconProgrammer form = ShowWithFile("update.fal"))
+            byte[] file;
+            using (frmFalconProgrammer form = ShowWithFile(2, 1000, out file))
             {
                 form.UpdateAll();
 
@@ -121,9 +122,8 @@ namespace Falcon16Programmer.Tests
         [Fact]
         public void UpdateAll_StopsWhenFpgaUploadFails()
         {
-            Plug(0x003D);
-            WriteFal("unplugged.fal", 3, 1, 64);
-            using (frmFalconProgrammer form = ShowWithFile("unplugged.fal"))
+            byte[] file;
+            using (frmFalconProgrammer form = ShowWithFile(1, 64, out file))
             {
                 Unplug();
                 form.UpdateAll();
@@ -136,9 +136,8 @@ namespace Falcon16Programmer.Tests
         [Fact]
         public void UpdateFPGAOnly_SendsOnlyFpga()
         {
-            Plug(0x003D);
-            byte[] file = WriteFal("fpga.fal", 3, 1, 64);
-            using (frmFalconProgrammer form = ShowWithFile("fpga.fal"))
+            byte[] file;
+            using (frmFalconProgrammer form = ShowWithFile(1, 64, out file))
             {
                 form.UpdateFPGAOnly();
 
