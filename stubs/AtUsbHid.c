@@ -6,7 +6,8 @@
  * ATUSBHID_DEVICE names a file. While that file exists it holds, as text such as 0x003D, the
  * product ID of the one board plugged in. ATUSBHID_LOG, when set, names a file to which every
  * 64-byte report written is appended. After each write the board has one 65-byte input report
- * ready: zeros, with the board's product code at byte 4.
+ * ready: zeros, with the board's product code at byte 4. A board unplugged while open takes no
+ * more writes and gives no more reports.
  *
  * Build: gcc -shared -fPIC -o libAtUsbHid.so AtUsbHid.c
  */
@@ -56,7 +57,7 @@ int writeData(const unsigned char *data)
     const char *logFile = getenv("ATUSBHID_LOG");
     FILE *f;
 
-    if (openProductId == 0)
+    if (openProductId == 0 || pluggedProductId() != openProductId)
         return 0;
     if (logFile != NULL && (f = fopen(logFile, "ab")) != NULL)
     {
