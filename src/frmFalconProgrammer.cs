@@ -189,6 +189,7 @@ namespace Falcon16Programmer
             // 
             // btnLoadFPGAonly
             // 
+            this.btnLoadFPGAonly.Enabled = false;
             this.btnLoadFPGAonly.Location = new System.Drawing.Point(109, 142);
             this.btnLoadFPGAonly.Name = "btnLoadFPGAonly";
             this.btnLoadFPGAonly.Size = new System.Drawing.Size(85, 39);
@@ -433,12 +434,14 @@ namespace Falcon16Programmer
                 {
                     tsslStatus.Text = "Press Update";
                     btnUpdate.Enabled = true;
+                    btnLoadFPGAonly.Enabled = true;
                     lblFilename.Text = fileName;
                 }
                 else
                 {
                     tsslStatus.Text = "Invalid file";
                     btnUpdate.Enabled = false;
+                    btnLoadFPGAonly.Enabled = false;
                     lblFilename.Text = "Please select firmware file";
                 }
             }
@@ -446,6 +449,7 @@ namespace Falcon16Programmer
             {
                 tsslStatus.Text = "Invalid file";
                 btnUpdate.Enabled = false;
+                btnLoadFPGAonly.Enabled = false;
                 lblFilename.Text = "Please select firmware file";
             }
         }

@@ -93,10 +93,12 @@ namespace Falcon16Programmer.Tests
             {
                 Assert.Equal("Press Update", Status(form));
                 Assert.True(Find(form, "btnUpdate").Enabled);
+                Assert.True(Find(form, "btnLoadFPGAonly").Enabled);
 
                 ChooseFile(form, null);
                 Assert.Equal("Invalid file", Status(form));
                 Assert.False(Find(form, "btnUpdate").Enabled);
+                Assert.False(Find(form, "btnLoadFPGAonly").Enabled);
             }
         }
 
