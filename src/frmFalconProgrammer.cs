@@ -456,12 +456,14 @@ namespace Falcon16Programmer
         
         public void btnUpdate_Click(object sender, EventArgs e)
         {
+            pnlConnected.Enabled = false;
             Thread task = new Thread(new ThreadStart(this.UpdateAll));
             task.Start();
         }
 
         private void btnLoadFPGAonly_Click(object sender, EventArgs e)
         {
+            pnlConnected.Enabled = false;
             Thread task = new Thread(new ThreadStart(this.UpdateFPGAOnly));
             task.Start();
         }
@@ -475,12 +477,14 @@ namespace Falcon16Programmer
             {
                 this.SendFirmwareFileData(ref firmwareFileArray);
             }
+            this.BeginInvoke((MethodInvoker)delegate { pnlConnected.Enabled = true; });
         }
 
         public void UpdateFPGAOnly()
         {
             OpenFileAndFillArrays(lblFilename.Text, ref fileArray, ref firmwareFileArray);
             this.UploadFileProc(ref fileArray);
+            this.BeginInvoke((MethodInvoker)delegate { pnlConnected.Enabled = true; });
         }
 
         public static void OpenFileAndFillArrays(string file, ref byte[] fArray, ref byte[] firmwareFile)

@@ -30,6 +30,19 @@ namespace Falcon16Programmer.Tests
             ((Button)Find(form, "btnChooseFile")).PerformClick();
         }
 
+        // Handles the window's messages, as the program does while an upload runs, until done
+        // holds or 10 s have passed.
+        private static bool WaitFor(Func<bool> done)
+        {
+            DateTime giveUp = DateTime.Now.AddSeconds(10);
+            while (!done() && DateTime.Now < giveUp)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            return done();
+        }
+
         // Starts the program with an F16V2-R plugged in and chooses a new .fal file for it.
         private static frmFalconProgrammer ShowWithFile(int fpgaRows, int firmwareSize, out byte[] file)
         {
@@ -108,7 +121,10 @@ namespace Falcon16Programmer.Tests
             byte[] file;
             using (frmFalconProgrammer form = ShowWithFile(2, 1000, out file))
             {
-                form.UpdateAll();
+                // No button can start a second upload, or reset the board, while one runs.
+                ((Button)Find(form, "btnUpdate")).PerformClick();
+                Assert.False(Find(form, "pnlConnected").Enabled);
+                Assert.True(WaitFor(() => Find(form, "pnlConnected").Enabled));
 
                 List<byte[]> reports = Reports();
                 Assert.Equal(1 + 2 * ROW_REPORTS + 1 + 16, reports.Count);
