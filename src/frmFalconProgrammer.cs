@@ -811,19 +811,26 @@ namespace Falcon16Programmer
                     AtmelHIDwrapper.WriteData(writeBuffer);
 
                     // The first production model is only paced by a fixed delay. The other models
-                    // send an acknowledgement for every packet, and this loop waits for it with no
-                    // timeout.
+                    // send an acknowledgement for every packet, and this loop waits up to 1 s for it
+                    // before the upload is given up.
                     if (_ProductCode == F16V2_1_00)
                     {
                         Thread.Sleep(10);
                     }
                     else
                     {
+                        int ackDeadline = Environment.TickCount + 1000;
                         while (true)
                         {
                             if (AtmelHIDwrapper.ReadData(response_packet))
                             {
                                 break;
+                            }
+                            if (Environment.TickCount - ackDeadline > 0)
+                            {
+                                AtmelHIDwrapper.CloseDevice();
+                                CloseStatusBar();
+                                return ERROR_FILE_UPLOAD_NO_RESPONSE;
                             }
                         }
                     }

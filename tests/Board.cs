@@ -39,7 +39,7 @@ namespace Falcon16Programmer.Tests
         {
             byte[] log = File.Exists(logFile) ? File.ReadAllBytes(logFile) : new byte[0];
             List<byte[]> reports = new List<byte[]>();
-            for (int i = 0; i < log.Length; i += 64)
+            for (int i = 0; i + 64 <= log.Length; i += 64)
             {
                 reports.Add(Sub(log, i, 64));
             }

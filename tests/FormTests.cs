@@ -141,13 +141,22 @@ namespace Falcon16Programmer.Tests
         public void UpdateAll_StopsWhenFpgaUploadFails()
         {
             byte[] file;
-            using (frmFalconProgrammer form = ShowWithFile(1, 64, out file))
+            using (frmFalconProgrammer form = ShowWithFile(2, 64, out file))
             {
                 Unplug();
                 form.UpdateAll();
 
                 Assert.Empty(Reports());
                 Assert.Equal("Press Update", Status(form));
+
+                // An F16V2-R unplugged after the first FPGA row leaves the next report unanswered.
+                Plug(0x003D);
+                System.Threading.Thread upload = new System.Threading.Thread(form.UpdateAll) { IsBackground = true };
+                upload.Start();
+                Assert.True(WaitFor(() => Reports().Count > ROW_REPORTS));
+                Unplug();
+                Assert.True(WaitFor(() => !upload.IsAlive));
+                Assert.Equal(1 + ROW_REPORTS, Reports().Count);
             }
         }
 
