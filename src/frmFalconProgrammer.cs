@@ -509,6 +509,7 @@ namespace Falcon16Programmer
                 remainingBytes -= numBytesRead;  // will be value left to read
                 offset += numBytesRead;  // start at this location in buffer to start writing -- will be numBytesRead+ offset of what was read last
             }
+            br.Close();
 
             // Bytes 8..11 of the file hold, big-endian, the size of the FPGA part that leads the
             // file; everything after it is controller firmware. Example: bytes 00 01 00 10 give
@@ -524,8 +525,6 @@ namespace Falcon16Programmer
             firmwareFile = new byte[firmwareSizePadded];
             Array.Copy(FileArray, 0, fArray, 0, programSize);
             Array.Copy(FileArray, programSize, firmwareFile, 0, firmwareSize);
-
-            br.Close();
         }
 
         // returns any error values of functions that report errors
@@ -694,6 +693,7 @@ namespace Falcon16Programmer
                 // wait for responses few times and timeout
                 if (AtmelHIDwrapper.ReadData(response_packet))
                 {
+                    AtmelHIDwrapper.CloseDevice();
                     if (_ProductCode == response_packet[INDEX_RESPONSE_PRODUCT_CODE])
                     {
                         return WAS_SUCCESSFUL;
