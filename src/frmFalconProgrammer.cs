@@ -281,7 +281,6 @@ namespace Falcon16Programmer
 
         private System.ComponentModel.IContainer components = null;
 
-        private byte deviceConnected = NO_DEVICE;
         private byte _ProductCode = 0xff;
         
         public frmFalconProgrammer()
@@ -291,7 +290,7 @@ namespace Falcon16Programmer
             // cross-thread checks are switched off.
             CheckForIllegalCrossThreadCalls = false;
 
-            UInt16 crcTestResult = crc.TestCRC();
+            crc.TestCRC();
             _ProductCode = ConnectToDevice();
             
             ChangeConnectionStatus(_ProductCode);
