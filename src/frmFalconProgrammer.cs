@@ -281,7 +281,7 @@ namespace Falcon16Programmer
 
         private System.ComponentModel.IContainer components = null;
 
-        private byte _ProductCode = 0xff;
+        private byte _ProductCode = NO_DEVICE;
         
         public frmFalconProgrammer()
         {
@@ -529,12 +529,12 @@ namespace Falcon16Programmer
         // returns any error values of functions that report errors
         public int UploadFileProc(ref byte[] fArray)
         {
-            byte[] hData = new byte[16];
+            byte[] hData = new byte[INDEX_START_OF_FILE];
 
-            Array.Copy(fArray, 0, hData, 0, 16);
-            byte[] fData = new byte[fArray.Length - 16];
+            Array.Copy(fArray, 0, hData, 0, INDEX_START_OF_FILE);
+            byte[] fData = new byte[fArray.Length - INDEX_START_OF_FILE];
 
-            Array.Copy(fArray, 16, fData, 0, fData.Length);
+            Array.Copy(fArray, INDEX_START_OF_FILE, fData, 0, fData.Length);
 
             int rslt = SendHeaderPacket(ref hData, ref fData);
             
@@ -556,7 +556,7 @@ namespace Falcon16Programmer
         public int SendHeaderPacket(ref byte[] hData, ref byte[] fData)
         {
             byte[] packet = new byte[64];
-            int response = 0xFF;
+            int response = NO_DEVICE;
             //first four bytes are fixed packet signature
             packet[0] = 0x99;
             packet[1] = 0XAA;
@@ -564,9 +564,9 @@ namespace Falcon16Programmer
             packet[3] = 0x55;
             packet[4] = COMMAND_UPLOAD_FILE;//its a header packet
 
-            packet[5] = hData[0];
-            packet[6] = hData[1];
-            byte fileProductCode = hData[2];
+            packet[5] = hData[INDEX_VERSION_MAJOR];
+            packet[6] = hData[INDEX_VERSION_MINOR];
+            byte fileProductCode = hData[INDEX_PRODUCT_CODE];
             // The file header's product code must match the connected model before anything is
             // written to the device.
             if(_ProductCode != fileProductCode)
@@ -576,10 +576,10 @@ namespace Falcon16Programmer
                 return ERROR_INVALID_PRODUCT_CODE;
             }
 
-            packet[7] = hData[2];
-            packet[8] = hData[3];
-            packet[9] = hData[4];
-            packet[10] = hData[5];
+            packet[7] = hData[INDEX_PRODUCT_CODE];
+            packet[8] = hData[INDEX_RELEASE_MONTH];
+            packet[9] = hData[INDEX_RELEASE_DAY];
+            packet[10] = hData[INDEX_RELEASE_YEAR];
 
             // 2048 bytes per Flash page, number of pages in file to upload
             UInt16 numFlashPages = (UInt16)(fData.Length / FLASH_ROW_SIZE);
@@ -612,7 +612,7 @@ namespace Falcon16Programmer
             tsslStatus.Text = "Erasing FPGA file ...";
             ShowProgressBar();
             // Waits up to 200 × 100 ms, about 20 s, while the device erases. If no reply arrives,
-            // response stays 0xFF and is returned as a failure.
+            // response stays NO_DEVICE and is returned as a failure.
             while (cnt < 200)
             {
             // wait for responses few times and timeout
@@ -622,7 +622,7 @@ namespace Falcon16Programmer
                     // byte 4.
                     if(_ProductCode == response_packet[INDEX_RESPONSE_PRODUCT_CODE])
                     {
-                        response = 0;
+                        response = WAS_SUCCESSFUL;
                     }
                     else
                     {
@@ -638,7 +638,7 @@ namespace Falcon16Programmer
             CloseStatusBar();
             // On success the device is left open, because SendFileData writes to the same handle
             // and closes it afterwards.
-            if(response != 0)
+            if(response != WAS_SUCCESSFUL)
             {
                 
                 AtmelHIDwrapper.CloseDevice();
