@@ -635,7 +635,7 @@ namespace Falcon16Programmer
                 cnt++;
 
             }
-            CloseStatusBar();
+            HideProgressBar();
             // On success the device is left open, because SendFileData writes to the same handle
             // and closes it afterwards.
             if(response != WAS_SUCCESSFUL)
@@ -828,7 +828,7 @@ namespace Falcon16Programmer
                             if (Environment.TickCount - ackDeadline > 0)
                             {
                                 AtmelHIDwrapper.CloseDevice();
-                                CloseStatusBar();
+                                HideProgressBar();
                                 return ERROR_FILE_UPLOAD_NO_RESPONSE;
                             }
                         }
@@ -841,14 +841,14 @@ namespace Falcon16Programmer
 
             AtmelHIDwrapper.CloseDevice();
             tsslStatus.Text = "FPGA File Sent";
-            CloseStatusBar();
+            HideProgressBar();
             Thread.Sleep(1000);
             Application.DoEvents();
         
             return (WAS_SUCCESSFUL);
         }
 
-        private void CloseStatusBar()
+        private void HideProgressBar()
         {
             
             MethodInvoker del = delegate
@@ -890,7 +890,7 @@ namespace Falcon16Programmer
             }
             tsslStatus.Text = "Firmware File Sent. Power down device for 10 seconds";
             Application.DoEvents();
-            CloseStatusBar();
+            HideProgressBar();
             Thread.Sleep(1000);
             Application.DoEvents();
             AtmelHIDwrapper.CloseDevice();
@@ -903,11 +903,11 @@ namespace Falcon16Programmer
 
         private void btnFactoryReset_Click(object sender, EventArgs e)
         {
-            DialogResult Overwrites = MessageBox.Show("Reset controller to factory settings?", "Factory Reset", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
-            if (Overwrites == DialogResult.Yes)
+            DialogResult answer = MessageBox.Show("Reset controller to factory settings?", "Factory Reset", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
+            if (answer == DialogResult.Yes)
             {
-                Overwrites = MessageBox.Show("Confirm Reset of controller?", "Confirm Reset", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
-                if(Overwrites == DialogResult.Yes)
+                answer = MessageBox.Show("Confirm Reset of controller?", "Confirm Reset", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
+                if(answer == DialogResult.Yes)
                 {
                     int response = SendResetToFactory();
                     if (response == WAS_SUCCESSFUL)
