@@ -541,9 +541,7 @@ namespace Falcon16Programmer
          
             if (rslt == WAS_SUCCESSFUL)
             {
-                rslt = SendFileData(ref fData);
-
-                return rslt;
+                return SendFileData(ref fData);
             }
             else 
             {
